@@ -30,8 +30,8 @@ namespace Patcher2
                 try
                 {
                     // The argument names a file whose whole text is the update folder path, not
-                    // the folder itself, so a trailing newline in that file ends up in the path.
-                    path = File.ReadAllText(args[0]);
+                    // the folder itself; surrounding white space such as a trailing newline is dropped.
+                    path = File.ReadAllText(args[0]).Trim();
                 }
                 catch 
                 {
