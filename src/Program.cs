@@ -284,8 +284,8 @@ namespace Patcher2
         }
 
         /// <summary>
-        /// Returns false only for IOException, taken to mean a file held open by a running
-        /// application; any other failure is logged and still reported as success.
+        /// Returns false for any failure: an IOException, taken to mean a file held open by a
+        /// running application, is shown in a message box; any other failure is logged.
         /// </summary>
         private static bool CopyFile(string file, string source, string target) 
         {
@@ -322,6 +322,8 @@ namespace Patcher2
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+
+                return false;
             }
 
             return true;
