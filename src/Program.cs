@@ -162,7 +162,7 @@ namespace Patcher2
                     }
 
                     // A failed copy of a file new to this folder aborts the whole run, skipping
-                    // directories and registration; a failed overwrite at 146 does not stop
+                    // directories and registration; a failed overwrite above does not stop
                     // anything.
                     if (!CopyFile(file, source, target)) 
                     {
